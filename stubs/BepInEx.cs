@@ -1,4 +1,4 @@
-// Stand-in of BepInEx, the loader that hosts the plugin (BepInEx, BepInEx.Configuration,
+// A plain stand-in of BepInEx, the loader that hosts the plugin (BepInEx, BepInEx.Configuration,
 // BepInEx.Logging): the plugin attribute, its base class, its config file and its log.
 using System;
 using System.Collections.Generic;
@@ -14,10 +14,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>Gives the plugin a log named after it and its config file, BepInEx/config/&lt;GUID&gt;.cfg under the current folder.</summary>
@@ -39,12 +38,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        private readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        private void Write(string level, object data) => Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+        private void Write(string level, object data) => Console.WriteLine("[" + level + ": " + sourceName + "] " + data);
     }
 }
 

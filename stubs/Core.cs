@@ -1,4 +1,4 @@
-// Stand-in of Unity's object model (UnityEngine): objects, game objects, components, transforms and
+// A plain stand-in of Unity's object model (UnityEngine): objects, game objects, components, transforms and
 // the engine's frame loop. It draws nothing; it only keeps and runs what the plugin and its host use.
 using System;
 using System.Collections;

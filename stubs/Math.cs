@@ -1,4 +1,4 @@
-// Stand-in of Unity's maths types (UnityEngine), with Unity's conventions: left-handed axes
+// A plain stand-in of Unity's maths types (UnityEngine), with Unity's conventions: left-handed axes
 // (x right, y up, z forward) and Euler angles in degrees applied z, then x, then y.
 using System;
 using System.Globalization;
@@ -74,9 +74,9 @@ namespace UnityEngine
             return v + t * q.w + Vector3.Cross(axis, t);
         }
 
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+        internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
+        private static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             double half = degrees * Math.PI / 360.0;
             Vector3 a = axis.normalized * (float)Math.Sin(half);

@@ -1,16 +1,16 @@
-// Stand-in of Unity's particle system (UnityEngine). Particles are not simulated or drawn: each
+// A plain stand-in of Unity's particle system (UnityEngine). Particles are not simulated or drawn: each
 // only lives for its lifetime, which Engine.Frame counts down. The modules keep what is set.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
-    public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemCollisionType { Planes, World }
-    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
-    public enum ParticleSystemCollisionQuality { High, Medium, Low }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Mesh = 4 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemCollisionType { World = 1 }
+    public enum ParticleSystemCollisionMode { Collision3D }
+    public enum ParticleSystemCollisionQuality { Low = 2 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemRenderMode { Mesh = 4 }
 
     public struct Keyframe
     {
@@ -43,15 +43,14 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
         public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public int particleCount => deaths.Count;
-        public bool isPlaying { get; private set; } = true;
 
         public bool IsAlive(bool withChildren) => deaths.Count > 0;
-        public void Play(bool withChildren) => isPlaying = true;
+        /// <summary>Emission is off, so Emit is the only source of particles and Play has nothing to start.</summary>
+        public void Play(bool withChildren) { }
         public void Clear(bool withChildren) => deaths.Clear();
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) deaths.Clear();
         }
 

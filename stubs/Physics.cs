@@ -1,10 +1,10 @@
-// Stand-in of Unity's physics (UnityEngine): colliders, rigidbodies and rays. Only rays are cast,
+// A plain stand-in of Unity's physics (UnityEngine): colliders, rigidbodies and rays. Only rays are cast,
 // against axis-aligned box colliders; nothing moves or collides.
 using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public class Collider : Component
     {

@@ -1,4 +1,4 @@
-// Stand-in of Unity's cameras, renderers, meshes, materials and shaders (UnityEngine,
+// A plain stand-in of Unity's cameras, renderers, meshes, materials and shaders (UnityEngine,
 // UnityEngine.Rendering). Nothing is drawn: each keeps what is set on it.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,16 +1,13 @@
-// Stand-in of Unity's scene loading (UnityEngine.SceneManagement): one scene at a time, with no
+// A plain stand-in of Unity's scene loading (UnityEngine.SceneManagement): one scene at a time, with no
 // scene files; loading one clears the old scene and the host fills the new one.
 using System;
 using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {
@@ -21,7 +18,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (GameObject root in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null && !Object.Kept.Contains(g)))
                 Object.Destroy(root);
-            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
         }
     }
 }
