@@ -47,11 +47,10 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        public Vector3[] vertices { get; private set; } = new Vector3[0];
-        public Vector3[] normals { get; private set; } = new Vector3[0];
+        private Vector3[] vertices = new Vector3[0], normals = new Vector3[0];
+        private int[] triangles = new int[0];
+        private Bounds bounds;
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; private set; } = new int[0];
-        public Bounds bounds { get; private set; }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
