@@ -53,8 +53,7 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) Kept.Add(go.transform.root.gameObject);
+            if (target is GameObject go) Kept.Add(go.transform.root.gameObject);
         }
 
         public static Object[] FindObjectsOfType(Type type) =>
