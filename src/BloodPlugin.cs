@@ -1313,10 +1313,9 @@ return pos;
                     for (int u = 0; u <= 4; u++)
                     {
                         Vector3 pos = starts[f] + uAxis[f] * u + vAxis[f] * v;
-                        Vector3 cb = new Vector3(Mathf.Clamp(pos.x, 1f, 3f), Mathf.Clamp(pos.y, 1f, 3f), Mathf.Clamp(pos.z, 1f, 3f));
-                        Vector3 offset = (pos - cb).normalized;
-                        float sizeFactor = 1f;
-                        verts.Add((cb + offset * sizeFactor) / 4f - new Vector3(0.5f, 0.5f, 0.5f));
+                        Vector3 core = new Vector3(Mathf.Clamp(pos.x, 1f, 3f), Mathf.Clamp(pos.y, 1f, 3f), Mathf.Clamp(pos.z, 1f, 3f));
+                        Vector3 offset = (pos - core).normalized;
+                        verts.Add((core + offset) / 4f - new Vector3(0.5f, 0.5f, 0.5f));
                         // The normal is the unit offset from the core, which gives smooth shading
                         // across the rounded edges.
                         norms.Add(offset);
