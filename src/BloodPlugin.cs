@@ -453,9 +453,9 @@ namespace CyteBex
                 else all.Encapsulate(r.bounds);
             }
             Vector3 pos = fallback;
-if (anyRenderer && all.size.sqrMagnitude > 0.0001f && all.size.magnitude < 6f) pos = all.center;
-Dbg("Body position: " + pos.ToString("F1") + " (bounds " + (anyRenderer ? all.center.ToString("F1") : "none") + ", transform " + player.transform.position.ToString("F1") + ")");
-return pos;
+            if (anyRenderer && all.size.sqrMagnitude > 0.0001f && all.size.magnitude < 6f) pos = all.center;
+            Dbg("Body position: " + pos.ToString("F1") + " (bounds " + (anyRenderer ? all.center.ToString("F1") : "none") + ", transform " + player.transform.position.ToString("F1") + ")");
+            return pos;
         }
 
         /// <summary>
