@@ -517,8 +517,8 @@ namespace CyteBex
                 if (__args == null) return;
                 ParameterInfo[] parameters = __originalMethod.GetParameters();
                 float damage = 0f;
-                bool hasFloat = false;
-                bool floatNamedDamage = false;
+                bool hasDamage = false;
+                bool damageIsNamed = false;
                 Vector3 force = Vector3.zero;
                 Vector3 position = Vector3.zero;
                 bool hasForce = false;
@@ -533,12 +533,11 @@ namespace CyteBex
                         // An int counts only when its parameter is named for damage, so counters
                         // or IDs are not read as damage.
                         if (arg is int && !named) continue;
-                        bool better = (!hasFloat) || (named && !floatNamedDamage);
-                        if (better)
+                        if (!hasDamage || (named && !damageIsNamed))
                         {
                             damage = arg is float ? (float)arg : (int)arg;
-                            hasFloat = true;
-                            floatNamedDamage = named;
+                            hasDamage = true;
+                            damageIsNamed = named;
                         }
                     }
                     else if (arg is Vector3)
@@ -549,11 +548,11 @@ namespace CyteBex
                 }
 
                 Component comp = __instance as Component;
-                string victim = comp != null ? comp.name + "#" + comp.GetInstanceID() + " local=" + (Instance != null ? Instance.IsLocal(comp) : false) : "null";
+                string victim = comp != null ? comp.name + "#" + comp.GetInstanceID() + " local=" + (Instance != null && Instance.IsLocal(comp)) : "null";
                 Dbg("Damage hook: " + __originalMethod.Name + " damage=" + damage.ToString("F1") + " victim=" + victim);
                 // Overloads without a usable damage argument are only logged; no direction or
                 // blood comes from them.
-                if (!hasFloat) return;
+                if (!hasDamage) return;
                 // The direction must be recorded before NotifyDamage, because the queued spray
                 // reads it through TryGetHit.
                 RecordHit(__instance, force, hasPosition, position);
