@@ -900,7 +900,7 @@ namespace CyteBex
                 if (age < lifetime - 3f) break;
                 if (age >= lifetime)
                 {
-                    UnityEngine.Object.Destroy(record.transform.gameObject);
+                    Destroy(record.transform.gameObject);
                     splats.RemoveAt(i);
                     continue;
                 }
@@ -1423,8 +1423,7 @@ namespace CyteBex
         private static object ReadPath(object root, string path)
         {
             object obj = root;
-            string[] parts = path.Split('.');
-            foreach (string part in parts)
+            foreach (string part in path.Split('.'))
             {
                 if (obj == null) return null;
                 MemberInfo m = FindMember(obj.GetType(), part);
