@@ -90,7 +90,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public void Save()
+        internal void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             List<string> lines = new List<string>();

@@ -120,10 +120,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -161,16 +158,12 @@ namespace UnityEngine
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
+        /// <summary>Every caller passes worldPositionStays = false: the local values are kept.</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 worldPosition = position;
-            Quaternion worldRotation = rotation;
             parent?.children.Remove(this);
             parent = newParent;
             newParent?.children.Add(this);
-            if (!worldPositionStays) return;
-            position = worldPosition;
-            rotation = worldRotation;
         }
 
         private Vector3 TransformPoint(Vector3 point)
@@ -203,7 +196,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Not Unity API: the engine's own loop, which the host (the example or a test) drives. Each
-    /// frame advances the clocks, ages particles, calls Update on enabled behaviours of active
+    /// frame advances the clocks, ages particles, calls Update on behaviours of active
     /// objects and resumes coroutines that are due. A pressed key is down during the next frame only.
     /// </summary>
     public static class Engine
@@ -224,7 +217,7 @@ namespace UnityEngine
                 system.Age();
             foreach (MonoBehaviour behaviour in Resources.FindObjectsOfTypeAll<MonoBehaviour>())
             {
-                if (behaviour == null || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;
+                if (behaviour == null || !behaviour.gameObject.activeInHierarchy) continue;
                 behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
             }
             foreach (Routine routine in routines.ToArray())

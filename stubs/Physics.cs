@@ -6,15 +6,10 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { Ignore = 1 }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-    }
+    public class Collider : Component { }
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
 
@@ -33,7 +28,7 @@ namespace UnityEngine
     {
         /// <summary>
         /// The nearest box collider on a layer in layerMask that the ray enters within maxDistance
-        /// (a ray that starts inside a box does not hit it). Triggers are skipped under Ignore.
+        /// (a ray that starts inside a box does not hit it).
         /// </summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -43,12 +38,9 @@ namespace UnityEngine
             bool any = false;
             foreach (BoxCollider box in Resources.FindObjectsOfTypeAll<BoxCollider>())
             {
-                if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
-                if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
-                Vector3 scale = box.transform.lossyScale;
-                Vector3 center = box.transform.position + Vector3.Scale(box.center, scale);
-                Vector3 half = Vector3.Scale(box.size, scale) * 0.5f;
-                if (!Enter(origin - center, dir, half, out float distance, out Vector3 normal) || distance > best) continue;
+                if (!box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                Vector3 half = Vector3.Scale(box.size, box.transform.lossyScale) * 0.5f;
+                if (!Enter(origin - box.transform.position, dir, half, out float distance, out Vector3 normal) || distance > best) continue;
                 best = distance;
                 any = true;
                 Transform owner = box.transform;

@@ -14,19 +14,19 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         /// <summary>The first enabled camera on an active object, or null.</summary>
-        public static Camera main => Resources.FindObjectsOfTypeAll<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.activeInHierarchy);
-        public int cullingMask { get; set; } = ~0;
+        public static Camera main => Resources.FindObjectsOfTypeAll<Camera>().FirstOrDefault(c => c.gameObject.activeInHierarchy);
+        public int cullingMask { get; } = ~0;
     }
 
     public class Renderer : Component
     {
         internal readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public Material sharedMaterial { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; }
         /// <summary>Nothing is drawn, so no renderer is ever seen by a camera.</summary>
         public bool isVisible => false;
 
@@ -45,24 +45,15 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
+    /// <summary>Nothing is drawn, so the geometry handed to a mesh is not kept.</summary>
     public sealed class Mesh : Object
     {
-        private Vector3[] vertices = new Vector3[0], normals = new Vector3[0];
-        private int[] triangles = new int[0];
-        private Bounds bounds;
-        public Vector2[] uv { get; set; } = new Vector2[0];
-
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
-        public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
-
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = new Bounds(); return; }
-            Vector3 lo = vertices.Aggregate(Vector3.Min), hi = vertices.Aggregate(Vector3.Max);
-            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
+        public Vector2[] uv { set { } }
+        public void SetVertices(List<Vector3> inVertices) { }
+        public void SetNormals(List<Vector3> inNormals) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetTriangles(List<int> inTriangles, int submesh) { }
+        public void RecalculateBounds() { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -74,12 +65,11 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        /// <summary>The few built-in shaders this stand-in knows, with the properties each declares.</summary>
+        /// <summary>The two built-in shaders this stand-in knows, with those of their properties that the plugin sets.</summary>
         private static readonly Dictionary<string, string[]> BuiltIn = new Dictionary<string, string[]>
         {
-            { "Sprites/Default", new[] { "_Color", "_MainTex" } },
-            { "Standard", new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic" } },
-            { "Unlit/Color", new[] { "_Color" } },
+            { "Sprites/Default", new[] { "_Color" } },
+            { "Standard", new[] { "_Color", "_Metallic" } },
         };
         private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         internal string[] properties;
